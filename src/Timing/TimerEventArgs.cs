@@ -1,0 +1,11 @@
+using System;
+
+namespace Timing
+{
+    /// <summary>
+    /// Arguments of a timer tick.
+    /// </summary>
+    public class TimerEventArgs : EventArgs
+    {
+    }
+}
