@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using GadLayer;
 using Gea3Packets;
 using SuperBeanPacketLayer;
 using Timing;
@@ -78,15 +77,14 @@ namespace GadLayer.Tests
 
         public GadProcessorTests()
         {
-            processor = new GadProcessor(packets, keepAliveTimer, resendTimer);
-            processor.MessageReceivedEvent += (sender, args) => received.Add(args.message.ToArray());
+            this.processor = new GadProcessor(packets, keepAliveTimer, resendTimer);
+            this.processor.MessageReceivedEvent += (sender, args) => received.Add(args.message.ToArray());
         }
 
         private void Write(byte command)
         {
             processor.WriteMessage(new GeaXCommandPacket(new byte[] { command }));
         }
-
 
         private byte LastWrittenTag()
         {
