@@ -111,9 +111,9 @@ namespace GadLayer
                     if (tracker.isSent == false)
                         SendGadPacketToPacketLayer(tracker);
                 }
+                //--- Increment _sendSequenceNumber after we have placed it on the queue
+                currentSendSequenceNumber = ++currentSendSequenceNumber > maximumSequenceNumber ? (byte)minimumSequenceNumber : currentSendSequenceNumber;
             }
-            //--- Increment _sendSequenceNumber after we have placed it on the queue
-            currentSendSequenceNumber = ++currentSendSequenceNumber > maximumSequenceNumber ? (byte)minimumSequenceNumber : currentSendSequenceNumber;
         }
 
 
@@ -214,7 +214,10 @@ namespace GadLayer
             if (periodsWithoutKeepAliveResponse >= maxPeriodsWithoutKeepAlive)
             {
                 ReestablishConnection();
-                currentSendSequenceNumber = minimumSequenceNumber;
+                lock (sentMessagesLock)
+                {
+                    currentSendSequenceNumber = minimumSequenceNumber;
+                }
             }
 
 
