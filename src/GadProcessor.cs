@@ -112,7 +112,7 @@ namespace GadLayer
                         SendGadPacketToPacketLayer(tracker);
                 }
                 //--- Increment _sendSequenceNumber after we have placed it on the queue
-                currentSendSequenceNumber = ++currentSendSequenceNumber > maximumSequenceNumber ? (byte)minimumSequenceNumber : currentSendSequenceNumber;
+                currentSendSequenceNumber = ++currentSendSequenceNumber > maximumSequenceNumber ? minimumSequenceNumber : currentSendSequenceNumber;
             }
         }
 
@@ -170,7 +170,7 @@ namespace GadLayer
 
         private void IncrementExpectedSequenceNumber()
         {
-            expectedReceiveSequenceNumber = expectedReceiveSequenceNumber = ++expectedReceiveSequenceNumber > maximumSequenceNumber ? (byte)minimumSequenceNumber : expectedReceiveSequenceNumber;
+            expectedReceiveSequenceNumber = ++expectedReceiveSequenceNumber > maximumSequenceNumber ? minimumSequenceNumber : expectedReceiveSequenceNumber;
         }
 
         private void ResendMessages(object state, TimerEventArgs args)
