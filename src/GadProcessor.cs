@@ -165,7 +165,7 @@ namespace GadLayer
         private byte GetLastValidReceivedSequenceNumber()
         {
             // The number before 0 wraps to 63, the top of the 0 to 63 range.
-            return expectedReceiveSequenceNumber == 0 ? (byte)63 : (byte)(expectedReceiveSequenceNumber - 1);
+            return expectedReceiveSequenceNumber == minimumSequenceNumber ? maximumSequenceNumber : (byte)(expectedReceiveSequenceNumber - 1);
         }
 
         private void IncrementExpectedSequenceNumber()
