@@ -103,7 +103,7 @@ namespace GadLayer
                 }
                 
                 
-                //--- Send all messages on the sendAwaitingAcksQueue that haven't been sent
+                //--- Send all messages on the sentMessagesAwaitingAcks that haven't been sent
                 foreach (GadTracker tracker in sentMessagesAwaitingAcks)
                 {
                     // Only new entries are sent here. Entries already on the link are left to the
@@ -111,7 +111,7 @@ namespace GadLayer
                     if (tracker.isSent == false)
                         SendGadPacketToPacketLayer(tracker);
                 }
-                //--- Increment _sendSequenceNumber after we have placed it on the queue
+                //--- Increment currentSendSequenceNumber after we have placed it on the queue
                 currentSendSequenceNumber = ++currentSendSequenceNumber > maximumSequenceNumber ? minimumSequenceNumber : currentSendSequenceNumber;
             }
         }
@@ -326,7 +326,7 @@ namespace GadLayer
 
             }
 
-            //--- Do we need to add more messages to the sentMessageQueue from the sendMEssageQueue?
+            //--- Do we need to add more messages to sentMessagesAwaitingAcks from the sendMessageQueue?
             if (sendMessageQueue.Count > 0 && sentMessagesAwaitingAcks.Count < maxSentMessageQueueSize)
             {
                 //How many messages to requeue
